@@ -83,11 +83,9 @@ namespace RenvaZa
                                 break;
                             if (line.Trim().StartsWith("InstalledPackagesPath "))
                             {
-                                // Only the first occurrence of the key text is located by
-                                // position, so it counts on the key sitting at the start of the
-                                // line with no leading blanks; quotes are removed anywhere in the
-                                // value.
-                                String installedpackagespath = line.Substring("InstalledPackagesPath ".Length).Replace("\"", "");
+                                // The value follows the key on the trimmed line; quotes are
+                                // removed anywhere in the value.
+                                String installedpackagespath = line.Trim().Substring("InstalledPackagesPath ".Length).Replace("\"", "");
                                 if (installedpackagespath.Length > 0)
                                 {
                                     // found package path
