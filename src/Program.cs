@@ -33,9 +33,10 @@ namespace RenvaZa
                 root = root.OpenSubKey(@"Software\Classes");
                 foreach (String subkeyname in root.GetSubKeyNames())
                 {
-                    // OpenSubKey on the class key can return null, and chaining the call would
+                    // OpenSubKey on the class key can return null, and the next call would
                     // then throw; only the null result of the inner Application lookup is checked.
-                    RegistryKey key = root.OpenSubKey(subkeyname).OpenSubKey("Application");
+                    RegistryKey classkey = root.OpenSubKey(subkeyname);
+                    RegistryKey key = classkey.OpenSubKey("Application");
                     if (key != null)
                     {
                         Object company;
@@ -64,7 +65,9 @@ namespace RenvaZa
                                 }
                             }
                         }
+                        key.Close();
                     }
+                    classkey.Close();
                 }
             }
 
